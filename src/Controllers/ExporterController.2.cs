@@ -127,11 +127,9 @@ public partial class ExporterController : PortalBaseController
         });
 
         var rows = new List<object>();
-        if (response.Result.ValueKind == JsonValueKind.Object
-            && response.Result.TryGetProperty("items", out var items)
-            && items.ValueKind == JsonValueKind.Array)
+        if (response.Result.ValueKind == JsonValueKind.Array)
         {
-            foreach (var item in items.EnumerateArray())
+            foreach (var item in response.Result.EnumerateArray())
             {
                 rows.Add(new
                 {
@@ -166,7 +164,7 @@ public partial class ExporterController : PortalBaseController
     {
         if (src.EntityTypeId == null)
         {
-            throw new InvalidOperationException($"Для источника «{src.Title}» не определён entityTypeId");
+            throw new InvalidOperationException($"Для источника «{src.Label}» не определён entityTypeId");
         }
 
         var filter = new Dictionary<string, object>();
@@ -188,12 +186,12 @@ public partial class ExporterController : PortalBaseController
         var start = -1;
         for (var page = 0; page < maxPages; page++)
         {
-            var response = await _portalClient.CallMethodFullAsync<JsonElement>(false, src.ListMethod, null, new
+            var response = await _portalClient.CallMethodFullAsync<JsonElement>(false, src.ListMethod, null, new CrmItemListRequest
             {
                 EntityTypeId = src.EntityTypeId
                 , Select = new[] { "ID", src.TitleField, src.StatusField }
                 , Filter = filter
-                , start = start < 0 ? (int?)null : start
+                , Start = start < 0 ? (int?)null : start
             });
             if (response.Result.ValueKind == JsonValueKind.Object
                 && response.Result.TryGetProperty("items", out var items)
@@ -203,7 +201,7 @@ public partial class ExporterController : PortalBaseController
                 {
                     rows.Add(new
                     {
-                        id = TryGetString(item, "ID"),
+                        id = TryGetString(item, "ID") ?? TryGetIntToString(item, "id"),
                         title = TryGetString(item, src.TitleField) ?? "",
                         status = TryGetString(item, src.StatusField) ?? ""
                     });
@@ -456,7 +454,12 @@ public partial class ExporterController : PortalBaseController
         var select = new[] { "ID", "TITLE", "STORAGE_ID", "STORAGE_TYPE_ID" };
         // Unlike the CRM-field path, a non-numeric ID makes int.Parse throw here before any
         // request is made, and nothing is collected.
-        var rows = await GetCrmRowsByIdsAsync(src.ListMethod, select, ids.Select(int.Parse).ToArray());
+        var rows = await GetAllItemPagesAsync(new CrmItemListRequest
+        {
+            EntityTypeId = src.EntityTypeId,
+            Select = select,
+            Filter = new Dictionary<string, object> { ["@id"] = ids.Select(int.Parse).ToArray() }
+        });
         foreach (var row in rows)
         {
             if (row.ValueKind != JsonValueKind.Object)
@@ -464,7 +467,7 @@ public partial class ExporterController : PortalBaseController
                 continue;
             }
 
-            var docId = TryGetString(row, "ID", "id") ?? "";
+            var docId = TryGetString(row, "ID") ?? TryGetIntToString(row, "id") ?? "";
             foreach (var fieldId in fieldArray)
             {
                 EntityPortalFileRequest request;

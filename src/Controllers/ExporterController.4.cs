@@ -1,6 +1,5 @@
 using System.Text.Json;
 using ZalsaDex.Models.Exporter;
-using ZalsaDex.Models.Portal;
 using ZalsaDex.Services;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;

@@ -34,6 +34,7 @@ public class IndexModel : PageModel
             {
                 return await HandleAuthCallback(code, state, error);
             }
+            IsAuthorized = AppModel.State.IsAuthorized;
             return Page();
         }
         catch (Exception ex)

@@ -373,26 +373,58 @@ public class FileExportService
     }
 
     /// <summary>
-    /// Any error here gives (null, null), so the file counts as not loaded. It is not retried,
-    /// because nothing is thrown.
+    /// Возвращает свежую ссылку на скачивание файла диска и его имя. Если disk.file.get такой id не находит,
+    /// ищет его среди прикреплённых объектов (disk.attachedObject.get).
     /// </summary>
-    private async Task<(string? url, string? name)> GetFreshLinkAsync(int diskFileId)
+    private async Task<(string? url, string? fileName)> GetFreshLinkAsync(int fileId)
     {
         try
         {
-            var data = await _portalClient.CallMethodAsync<JsonElement>(false, "disk.file.get", null, new DiskFileGetRequest { Id = diskFileId });
-            var url = ToAbsoluteUrl(ExporterController.GetDownloadUrlFromJsonElement(data));
-            var name = ExporterController.GetFileNameFromJsonElement(data);
-            return (url, name);
+            var fileInfo = await _portalClient.CallMethodAsync<JsonElement>(false, "disk.file.get",
+                null, new DiskFileGetRequest { Id = fileId });
+            return (ToAbsoluteUrl(ExporterController.GetDownloadUrlFromJsonElement(fileInfo)),
+                ExporterController.GetFileNameFromJsonElement(fileInfo));
+        }
+        catch (Exception ex) when (ExporterController.IsNotFoundError(ex))
+        {
+            // disk.file.get не нашёл id — пробуем disk.attachedObject. Если у прикреплённого объекта нет
+            // ссылки на скачивание, берём его objectId и запрашиваем настоящий файл через disk.file.get.
+            try
+            {
+                var attached = await _portalClient.CallMethodAsync<JsonElement>(false, "disk.attachedObject.get",
+                    null, new DiskAttachedObjectGetRequest { Id = fileId });
+                var downloadUrl = ExporterController.GetDownloadUrlFromJsonElement(attached);
+                if (!string.IsNullOrEmpty(downloadUrl))
+                    return (ToAbsoluteUrl(downloadUrl), ExporterController.GetFileNameFromJsonElement(attached));
+
+                var objectId = ExporterController.GetObjectIdFromJsonElement(attached);
+                // objectId is checked for null and for values of zero or less before the second
+                // disk.file.get call.
+                if (objectId is > 0)
+                {
+                    var file = await _portalClient.CallMethodAsync<JsonElement>(false, "disk.file.get",
+                        null, new DiskFileGetRequest { Id = objectId.Value });
+                    return (ToAbsoluteUrl(ExporterController.GetDownloadUrlFromJsonElement(file)),
+                        ExporterController.GetFileNameFromJsonElement(file));
+                }
+            }
+            catch (Exception innerEx)
+            {
+                _logger.LogDebug(innerEx, "GetFreshLinkAsync {FileId}: не удалось получить ссылку через attachedObject", fileId);
+            }
+
+            // Both fallbacks failed or returned no link; the caller treats null as "no fresh
+            // link".
+            return (null, null);
         }
         catch (Exception ex)
         {
-            _logger.LogDebug(ex, "GetFreshLinkAsync {FileId}: не удалось получить свежую ссылку", diskFileId);
+            _logger.LogDebug(ex, "GetFreshLinkAsync {FileId}: не удалось получить свежую ссылку", fileId);
             return (null, null);
         }
     }
 
-    private static string? ToAbsoluteUrl(string? url)
+    internal static string? ToAbsoluteUrl(string? url)
     {
         if (string.IsNullOrEmpty(url))
             return url;

@@ -84,9 +84,9 @@ namespace ZalsaDex.Services
         /// <summary>
         /// This returns only Result; the exceptions are the same as in CallMethodFullAsync.
         /// </summary>
-        public async Task<T> CallMethodAsync<T>(bool isGet, string method, Dictionary<string, object> queryParameters, object bodyParameter)
+        public async Task<T> CallMethodAsync<T>(bool isUsingWebHook, string method, Dictionary<string, object>? fields = null, object? selectModel = null)
         {
-            var result = await CallMethodFullAsync<T>(isGet, method, queryParameters, bodyParameter);
+            var result = await CallMethodFullAsync<T>(isUsingWebHook, method, fields, selectModel);
             return result.Result;
         }
 
@@ -95,7 +95,7 @@ namespace ZalsaDex.Services
         /// on a portal error or missing result. It throws HttpRequestException on a non-2xx status
         /// after rate-limit retries.
         /// </summary>
-        public async Task<PortalApiResponse<T>> CallMethodFullAsync<T>(bool isGet, string method, Dictionary<string, object> queryParameters, object bodyParameter)
+        public async Task<PortalApiResponse<T>> CallMethodFullAsync<T>(bool isUsingWebHook, string method, Dictionary<string, object>? fields = null, object? selectModel = null)
         {
             try
             {
@@ -107,7 +107,7 @@ namespace ZalsaDex.Services
 
                 await EnsureFreshTokenAsync(method);
 
-                if (bodyParameter is PortalBaseRequest br)
+                if (selectModel is PortalBaseRequest br)
                     br.AuthToken = AppModel.State.AuthResult.AccessToken;
 
                 // This is a factory because an HttpRequestMessage cannot be sent twice; each
@@ -115,7 +115,7 @@ namespace ZalsaDex.Services
                 // captured above is reused on every attempt.
                 Func<HttpRequestMessage> buildRequest;
 
-                if (isGet)
+                if (isUsingWebHook)
                 {
                     // auth is inserted first, so a caller key named auth overwrites it. Query
                     // values must be non-null because ToString is called on each one.
@@ -124,8 +124,8 @@ namespace ZalsaDex.Services
                         ["auth"] = AppModel.State.AuthResult.AccessToken
                     };
 
-                    if (queryParameters != null)
-                        foreach (var kvp in queryParameters)
+                    if (fields != null)
+                        foreach (var kvp in fields)
                             urlParams[kvp.Key] = kvp.Value;
 
                     string queryString = string.Join("&", urlParams.Select(kvp =>
@@ -138,7 +138,7 @@ namespace ZalsaDex.Services
                 else
                 {
                     // A null body is sent as {}.
-                    string json = JsonSerializer.Serialize(bodyParameter ?? new object());
+                    string json = JsonSerializer.Serialize(selectModel ?? new object());
                     string url = AppModel.State.Urls.PortalUrl + "rest/" + method;
 
                     buildRequest = () => new HttpRequestMessage(HttpMethod.Post, url)
