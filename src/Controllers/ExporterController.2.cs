@@ -74,6 +74,9 @@ public partial class ExporterController : PortalBaseController
 
         try
         {
+            // Выбранный источник становится активным: его читают фильтры и отчёт о проблеме.
+            AppModel.State.EntityType = src.Id;
+            AppModel.SaveState();
             List<object> rows;
             if (src.IsTask)
             {
