@@ -113,8 +113,9 @@ public partial class ExporterController : PortalBaseController
             || message.Contains("not found", StringComparison.OrdinalIgnoreCase)
             || message.Contains("could not find", StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>Ошибка портала из ответа 2xx (InvalidOperationException) или с кодом ошибки HTTP (HttpRequestException).</summary>
     internal static bool IsNotFoundError(Exception exception) =>
-        exception is InvalidOperationException && IsNotFoundMessage(exception.Message);
+        exception is (InvalidOperationException or HttpRequestException) && IsNotFoundMessage(exception.Message);
 
     private static readonly char[] InvalidFileNameChars =
         Path.GetInvalidFileNameChars().Concat(['<', '>', ':', '"', '/', '\\', '|', '?', '*']).Distinct().ToArray();

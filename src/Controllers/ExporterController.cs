@@ -112,22 +112,7 @@ namespace ZalsaDex.Controllers
                 if (et == null)
                     return BadRequest(new { message = "Неизвестный источник данных" });
 
-                List<FilterFieldModel> list;
-                if (et.IsTask)
-                {
-                    var result = await _portalClient.CallMethodAsync<JsonElement>(isUsingWebHook: false, et.FieldsMethod, fields: null, selectModel: new AuthOnlyRequest());
-                    list = ParseFilterFieldsFromJson(result);
-                }
-                else if (et.IsDynamic)
-                {
-                    var result = await _portalClient.CallMethodAsync<JsonElement>(isUsingWebHook: false, et.FieldsMethod, fields: null, selectModel: new CrmItemFieldsRequest { EntityTypeId = et.EntityTypeId!.Value });
-                    list = ParseFilterFieldsFromJson(result);
-                }
-                else
-                {
-                    var result = await _portalClient.CallMethodAsync<JsonElement>(isUsingWebHook: true, et.FieldsMethod);
-                    list = ParseFilterFieldsFromJson(result);
-                }
+                var list = ParseFilterFieldsFromJson(await GetSourceFieldsAsync(et));
                 return Ok(new { fields = list });
             }
             catch (InvalidOperationException ex)
@@ -140,6 +125,16 @@ namespace ZalsaDex.Controllers
                 _logger.LogError(ex, nameof(GetFilterFieldsAsync));
                 return BadRequest(new { message = "Внутренняя ошибка сервера: " + ex.Message });
             }
+        }
+
+        /// <summary>Описание полей источника: задачи и смарт-процессы — POST с телом, CRM-сущности — GET.</summary>
+        private async Task<JsonElement> GetSourceFieldsAsync(EntitySourceInfo et)
+        {
+            if (et.IsTask)
+                return await _portalClient.CallMethodAsync<JsonElement>(isUsingWebHook: false, et.FieldsMethod, fields: null, selectModel: new AuthOnlyRequest());
+            if (et.IsDynamic)
+                return await _portalClient.CallMethodAsync<JsonElement>(isUsingWebHook: false, et.FieldsMethod, fields: null, selectModel: new CrmItemFieldsRequest { EntityTypeId = et.EntityTypeId!.Value });
+            return await _portalClient.CallMethodAsync<JsonElement>(isUsingWebHook: true, et.FieldsMethod);
         }
 
         internal static List<FilterFieldModel> ParseFilterFieldsFromJson(JsonElement result)
