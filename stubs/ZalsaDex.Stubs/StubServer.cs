@@ -3,7 +3,7 @@
 // Start: dotnet run --project stubs/ZalsaDex.Stubs -- --urls http://127.0.0.1:5090 --Data <data.json>
 // Settings: Data (the portal's records), AppUrl (where authorize sends the code; default
 // http://127.0.0.1:5080/), TokenLifetime (seconds, default 3600), RateLimit (requests a second
-// before the portal answers QUERY_LIMIT_EXCEEDED / 429; 0 = none).
+// before the portal answers QUERY_LIMIT_EXCEEDED / 429; 0 = none); the update server's in UpdateStub.cs.
 using System.Text.Json.Nodes;
 using System.Web;
 
@@ -73,6 +73,7 @@ public static class StubServer
             return Results.File(portal.Content(file), ListQuery.Text(file["TYPE"]) ?? "application/octet-stream", ListQuery.Text(file["NAME"]));
         });
 
+        UpdateStub.Map(app, config);
         return app;
     }
 }

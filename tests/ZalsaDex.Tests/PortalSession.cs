@@ -25,7 +25,12 @@ public class PortalSession : IAsyncLifetime
         _stub = StubServer.Create(["--urls", "http://127.0.0.1:0", .. _stubSettings]);
         await _stub.StartAsync();
         PortalUrl = _stub.Urls.First() + "/";
-        App = new AppFactory(new() { ["App:OAuthUrl"] = PortalUrl + "oauth/token/", ["App:ClientId"] = "local.test" });
+        App = new AppFactory(new()
+        {
+            ["App:OAuthUrl"] = PortalUrl + "oauth/token/",
+            ["App:ClientId"] = "local.test",
+            ["Update:ManifestUrl"] = PortalUrl + "update/manifest.json"
+        });
         Client = App.Client();
     }
 
