@@ -1,5 +1,6 @@
 // Stand-in for the outside servers ZalsaDex talks to, on loopback: the Bitrix24 portal (OAuth
-// authorize page, REST API, file downloads), the app's own token server, and the update server.
+// authorize page, REST API, file downloads), the app's own token server, the update server
+// (UpdateStub.cs) and an SMTP server (SmtpStub.cs).
 // Start: dotnet run --project stubs/ZalsaDex.Stubs -- --urls http://127.0.0.1:5090 --Data <data.json>
 // Settings: Data (the portal's records), AppUrl (where authorize sends the code; default
 // http://127.0.0.1:5080/), TokenLifetime (seconds, default 3600), RateLimit (requests a second
@@ -74,6 +75,7 @@ public static class StubServer
         });
 
         UpdateStub.Map(app, config);
+        SmtpStub.Start(app, config);
         return app;
     }
 }

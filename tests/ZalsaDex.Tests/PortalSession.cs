@@ -16,6 +16,9 @@ public class PortalSession : IAsyncLifetime
 
     public PortalSession(params string[] stubSettings) => _stubSettings = stubSettings;
 
+    /// <summary>Settings of the program beside those that point it at the stand-in.</summary>
+    public Dictionary<string, string?> AppSettings { get; init; } = [];
+
     public string PortalUrl { get; private set; } = "";
     public AppFactory App { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
@@ -25,7 +28,7 @@ public class PortalSession : IAsyncLifetime
         _stub = StubServer.Create(["--urls", "http://127.0.0.1:0", .. _stubSettings]);
         await _stub.StartAsync();
         PortalUrl = _stub.Urls.First() + "/";
-        App = new AppFactory(new()
+        App = new AppFactory(new(AppSettings)
         {
             ["App:OAuthUrl"] = PortalUrl + "oauth/token/",
             ["App:ClientId"] = "local.test",
