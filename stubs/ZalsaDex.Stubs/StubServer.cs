@@ -1,8 +1,8 @@
 // Stand-in for the outside servers ZalsaDex talks to, on loopback: the Bitrix24 portal (OAuth
 // authorize page, REST API, file downloads), the app's own token server, the update server
 // (UpdateStub.cs) and an SMTP server (SmtpStub.cs).
-// Start: dotnet run --project stubs/ZalsaDex.Stubs -- --urls http://127.0.0.1:5090 --Data <data.json>
-// Settings: Data (the portal's records), AppUrl (where authorize sends the code; default
+// Start: dotnet run --project stubs/ZalsaDex.Stubs -- --urls http://127.0.0.1:5090 [--Data <data.json>]
+// Settings: Data (the portal's records, default sample-data.json), AppUrl (where authorize sends the code; default
 // http://127.0.0.1:5080/), TokenLifetime (seconds, default 3600), RateLimit (requests a second
 // before the portal answers QUERY_LIMIT_EXCEEDED / 429; 0 = none); the update server's in UpdateStub.cs.
 using System.Text.Json.Nodes;
