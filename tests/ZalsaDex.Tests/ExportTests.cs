@@ -18,10 +18,11 @@ public class ExportTests : PortalSession
     private static string[] Column(IEnumerable<JsonElement> files, string property) => files.Select(f => f.GetProperty(property).ToString()).ToArray();
 
     /// <summary>The selection the page fills from get-files' result.</summary>
-    private object Selection(JsonElement[] files, string source, Dictionary<string, string> titles, bool groupByRecord = false) => new
+    private object Selection(JsonElement[] files, string source, Dictionary<string, string> titles, bool groupByRecord = false,
+        Func<JsonElement, string>? urlOf = null) => new
     {
         fileIds = Column(files, "fileId"),
-        urls = Column(files, "downloadUrl"),
+        urls = files.Select(urlOf ?? (f => f.GetProperty("downloadUrl").GetString()!)).ToArray(),
         diskFileIds = files.Select(f => f.GetProperty("diskFileId").GetInt32()).ToArray(),
         fileNames = Column(files, "fileName"),
         documentIds = Column(files, "documentId"),
@@ -128,13 +129,16 @@ public class ExportTests : PortalSession
         await SignInAsync();
         var files = await GetFilesAsync("deal", "1,2", "UF_CRM_CONTRACT,UF_CRM_SCANS,__timeline,__activity,__documents,__timeline_text,__activity_text");
 
-        var status = await SaveAsync(Selection(files, "Сделки", new() { ["1"] = "Поставка оборудования", ["2"] = "Монтаж" }));
+        // The photo's link was saved earlier and no longer works: the portal answers with its HTML page.
+        var status = await SaveAsync(Selection(files, "Сделки", new() { ["1"] = "Поставка оборудования", ["2"] = "Монтаж" },
+            urlOf: f => f.GetProperty("fileId").GetInt32() == 13 ? PortalUrl + "download/1300" : f.GetProperty("downloadUrl").GetString()!));
 
         Assert.Equal(["99"], status.GetProperty("failedFileIds").EnumerateArray().Select(e => e.GetString()));
         Assert.Equal(10, status.GetProperty("saved").GetInt32());
         Assert.Equal("%PDF договор поставки", Saved("Договор.pdf"));
         Assert.Equal("%PDF договор монтажа", Saved("Договор (1).pdf"));
         Assert.Equal("%PDF акт", Saved("Акт.pdf"));
+        Assert.Equal("фото склада", Saved("Фото склада.png"));
         Assert.Equal("%PDF счёт 1", Saved("Счёт №1.pdf"));
         Assert.Empty(Directory.GetFiles(Folder, "*.part"));
         Assert.DoesNotContain(Directory.GetFiles(Folder), f => File.ReadAllText(f).Contains("<html>"));

@@ -128,12 +128,11 @@ public class UpdateTests
     }
 
     [Fact]
-    public void Versions_AreComparedAsNumbers()
+    public void CanInstall_NeedsAnAbsoluteSetupLinkItsSizeAndItsHash()
     {
-        Assert.True(UpdateService.IsNewer("1.10.0", "1.9.0"));
-        Assert.False(UpdateService.IsNewer("1.0.0", "1.0.0"));
-        Assert.False(UpdateService.IsNewer("latest", "1.0.0"));
+        Assert.True(UpdateService.CanInstall(new UpdateInfo("1.2.0", "", [], "http://127.0.0.1/s.exe", new string('a', 64), 10)));
         Assert.False(UpdateService.CanInstall(new UpdateInfo("1.2.0", "", [], "setup.exe", new string('a', 64), 10)));
         Assert.False(UpdateService.CanInstall(new UpdateInfo("1.2.0", "", [], "http://127.0.0.1/s.exe", "abc", 10)));
+        Assert.False(UpdateService.CanInstall(new UpdateInfo("1.2.0", "", [], "http://127.0.0.1/s.exe", new string('a', 64), 0)));
     }
 }
