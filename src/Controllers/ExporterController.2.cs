@@ -106,7 +106,7 @@ public partial class ExporterController : PortalBaseController
         }
     }
 
-    /// <summary>Список записей CRM-сущности с фильтром <c>&gt;=CREATED_TIME</c>, если задан.</summary>
+    /// <summary>Первая страница записей CRM-сущности с фильтром по названию и дате создания (<c>&gt;=DATE_CREATE</c>), если заданы.</summary>
     private async Task<List<object>> GetCrmRowsAsync(EntitySourceInfo src, EntityListFilterModel filterModel)
     {
         var filter = new Dictionary<string, object>();
