@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
 using ZalsaDex.Models;
 using ZalsaDex.Models.Exporter;
@@ -92,7 +91,7 @@ public partial class ExporterController : PortalBaseController
                 await CollectActivityFilesAsync(src, ids, list);
             if (Wanted(PseudoFieldDocuments))
                 await CollectGeneratedDocumentFilesAsync(src.OwnerTypeId!.Value, ids, list);
-            var textFields = selected.Where(f => IsTextPseudoField(f) && pseudoFields.Contains(f)).ToHashSet(StringComparer.Ordinal);
+            var textFields = selected.Where(f => IsTextPseudoField(f) && Wanted(f)).ToHashSet(StringComparer.Ordinal);
             if (textFields.Count > 0)
                 await CollectTextsAsync(src, ids, textFields, list);
 

@@ -171,9 +171,7 @@ public sealed partial class PortalStub(JsonObject data, TokenStore tokens)
         ["downloadUrl"] = caller.Link(id)
     };
 
-    public JsonObject? FileById(int id) => FileRecord(id);
-
-    private JsonObject? FileRecord(int id) => Table("files").FirstOrDefault(f => Int(f["ID"]) == id);
+    public JsonObject? FileRecord(int id) => Table("files").FirstOrDefault(f => Int(f["ID"]) == id);
 
     private JsonObject? AttachedRecord(int id) => Table("attachedObjects").FirstOrDefault(a => Int(a["ID"]) == id);
 

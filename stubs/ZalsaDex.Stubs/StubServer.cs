@@ -68,7 +68,7 @@ public static class StubServer
             if (!limiter.TryAcquire())
                 return Results.StatusCode(429);
             var auth = request.Query["auth"].ToString();
-            var file = portal.FileById(id);
+            var file = portal.FileRecord(id);
             if ((auth.Length > 0 && !tokens.IsValid(auth)) || file is null)
                 return Results.Content("<html><body><h1>Файл не найден или доступ запрещён</h1></body></html>", "text/html; charset=utf-8");
             return Results.File(portal.Content(file), ListQuery.Text(file["TYPE"]) ?? "application/octet-stream", ListQuery.Text(file["NAME"]));
