@@ -62,7 +62,7 @@ public partial class ExporterController : PortalBaseController
     /// Источник задаётся полем <paramref name="filterModel"/>.Source (или активным источником состояния).
     /// </summary>
     [HttpPost("get-entities")]
-    public async Task<IActionResult> GetEntitiesAsync(EntityListFilterModel filterModel)
+    public async Task<IActionResult> GetEntitiesAsync(EntityListFilterModel? filterModel)
     {
 	    // A null filter model, or a null Source, falls back to the entity type stored in the
 	    // application state.
@@ -84,11 +84,11 @@ public partial class ExporterController : PortalBaseController
             }
             else if (src.IsDynamic)
             {
-                rows = await GetDynamicRowsAsync(src, filterModel);
+                rows = await GetDynamicRowsAsync(src, filterModel ?? new EntityListFilterModel());
             }
             else
             {
-                rows = await GetCrmRowsAsync(src, filterModel);
+                rows = await GetCrmRowsAsync(src, filterModel ?? new EntityListFilterModel());
             }
             return Ok(new { items = rows });
         }

@@ -95,7 +95,7 @@ namespace ZalsaDex.Controllers
                     Name = p.Name,
                     Type = "file",
                     Title = string.IsNullOrEmpty(title) ? p.Name : title,
-                    FormLabel = string.IsNullOrEmpty(formLabel) ? (title ?? p.Name) : formLabel
+                    FormLabel = string.IsNullOrEmpty(formLabel) ? (string.IsNullOrEmpty(title) ? p.Name : title) : formLabel
                 });
             }
             return list;

@@ -33,10 +33,10 @@ public class ReportProblemService
     public async Task<(Stream stream, string fileName, bool sentByEmail)> BuildAndSendReportAsync(CancellationToken cancellationToken = default)
     {
         var logsDir = AppModel.Paths.LogsDir;
-        // The UTC timestamp has one-second resolution, so two reports built in the same second
-        // share a name and a temp path, and FileMode.Create overwrites the earlier one.
+        // The UTC timestamp has one-second resolution, so the temp path takes a unique prefix:
+        // two reports built in the same second do not share it.
         var fileName = $"report-{DateTime.UtcNow:yyyyMMdd-HHmmss}.zip";
-        var zipPath = Path.Combine(Path.GetTempPath(), fileName);
+        var zipPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}-{fileName}");
         try
         {
             await using (var fileStream = new FileStream(zipPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
@@ -97,9 +97,10 @@ public class ReportProblemService
             {
                 emailSent = await SendReportEmailAsync(zipPath, fileName, cancellationToken);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
-                // Any mail failure falls back to download instead of failing the whole report.
+                // Any mail failure but the caller's cancellation falls back to download instead of
+                // failing the whole report.
                 _logger.LogWarning(ex, "Не удалось отправить отчёт по email, zip будет выдан для скачивания");
             }
 
@@ -169,7 +170,7 @@ public class ReportProblemService
             Body = "Во вложении — архив с логами и информацией о состоянии приложения."
         };
         message.To.Add(ReportEmail);
-        var attachment = new System.Net.Mail.Attachment(zipPath, "application/zip");
+        var attachment = new System.Net.Mail.Attachment(zipPath, "application/zip") { Name = zipFileName };
         message.Attachments.Add(attachment);
         try
         {

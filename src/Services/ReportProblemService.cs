@@ -23,7 +23,7 @@ public class ReportProblemService(IConfiguration configuration, ILogger<ReportPr
         var zipFileName = $"report-{DateTime.UtcNow:yyyyMMdd-HHmmss}.zip";
         // DeleteOnClose не годится: zip может понадобиться после отправки по почте (как
         // запасной вариант — для скачивания), поэтому временный файл удаляем явно после отправки.
-        var tempZipPath = Path.Combine(Path.GetTempPath(), zipFileName);
+        var tempZipPath = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}-{zipFileName}");
 
         try
         {
@@ -79,13 +79,13 @@ public class ReportProblemService(IConfiguration configuration, ILogger<ReportPr
 
             // Пробуем отправить.
             bool emailSent = false;
-            // Every exception from sending, cancellation included, leaves emailSent false, so the
-            // caller gets the zip for download instead.
+            // Every exception from sending, but the caller's cancellation, leaves emailSent false,
+            // so the caller gets the zip for download instead.
             try
             {
                 emailSent = await SendReportEmailAsync(tempZipPath, zipFileName, cancellationToken);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 logger.LogWarning(ex, "Не удалось отправить отчёт по email, zip будет выдан для скачивания");
             }
@@ -154,7 +154,7 @@ public class ReportProblemService(IConfiguration configuration, ILogger<ReportPr
         message.To.Add(ReportEmail);
         // The attachment holds the zip file open. Disposing it before the method returns lets the
         // caller delete or reopen the file.
-        using var attachment = new Attachment(zipPath, "application/zip");
+        using var attachment = new Attachment(zipPath, "application/zip") { Name = zipFileName };
         message.Attachments.Add(attachment);
 
         await client.SendMailAsync(message, cancellationToken);

@@ -133,6 +133,8 @@ public class PortalTests : PortalSession
         Assert.Equal("2", items[0].GetProperty("id").GetString());
         Assert.Equal("DT128_1:SUCCESS", items[0].GetProperty("status").GetString());
         Assert.Equal("dynamic_128", AppModel.State.EntityType);
+        var noFilter = await Client.PostAsync("api/exporter/get-entities", JsonContent.Create<object?>(null));
+        Assert.Equal(["1", "2"], Strings((await noFilter.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("items"), "id"));
         Assert.Equal(HttpStatusCode.BadRequest, (await Client.PostAsJsonAsync("api/exporter/get-entities", new { source = "order" })).StatusCode);
     }
 
