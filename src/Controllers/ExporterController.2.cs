@@ -67,6 +67,7 @@ public partial class ExporterController : PortalBaseController
 	    // A null filter model, or a null Source, falls back to the entity type stored in the
 	    // application state.
 	    var src = EntitySources.Resolve(filterModel?.Source ?? AppModel.State.EntityType);
+	    filterModel ??= new EntityListFilterModel();
         if (src == null)
         {
             return BadRequest(new { message = "Неизвестный источник данных" });
@@ -84,11 +85,11 @@ public partial class ExporterController : PortalBaseController
             }
             else if (src.IsDynamic)
             {
-                rows = await GetDynamicRowsAsync(src, filterModel ?? new EntityListFilterModel());
+                rows = await GetDynamicRowsAsync(src, filterModel);
             }
             else
             {
-                rows = await GetCrmRowsAsync(src, filterModel ?? new EntityListFilterModel());
+                rows = await GetCrmRowsAsync(src, filterModel);
             }
             return Ok(new { items = rows });
         }
