@@ -173,7 +173,7 @@ public partial class ExporterController : PortalBaseController
 			(taskId, _) => new DialogMessagesGetRequest
 			{
 				ChatId = chatByTask[taskId],
-				Limit = 50
+				Limit = DialogMessageLimit
 			},
 			(taskId, page) =>
 			{
@@ -200,7 +200,7 @@ public partial class ExporterController : PortalBaseController
 				(taskId, _) => new DialogMessagesGetRequest
 				{
 					ChatId = chatByTask[taskId],
-					Limit = 50,
+					Limit = DialogMessageLimit,
 					LastId = backward ? cursors[taskId] : null,
 					FirstId = backward ? null : cursors[taskId]
 				},

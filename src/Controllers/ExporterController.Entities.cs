@@ -184,7 +184,6 @@ public partial class ExporterController : PortalBaseController
 
         var rows = new List<object>();
         const int maxPages = 20;
-        const int pageSize = 50;
         // -1 is a sentinel that sends a null start, so the first request has no offset. Later
         // requests use the portal's next value.
         var start = -1;
@@ -216,7 +215,7 @@ public partial class ExporterController : PortalBaseController
             // next page. A first page of 50 rows therefore ends it after a single request, while a
             // first page of 30 rows with a next offset triggers another request. The maxPages
             // limit caps the total at 20 requests.
-            if (rows.Count >= pageSize || response.Next is null)
+            if (rows.Count >= ListPageSize || response.Next is null)
             {
                 break;
             }
@@ -410,7 +409,7 @@ public partial class ExporterController : PortalBaseController
         // Two-level chunking: each command carries up to 50 IDs and each batch up to 50 commands,
         // so one batch covers up to 2500 IDs. For example, 120 IDs become commands c0, c1 and c2
         // with 50, 50 and 20 IDs in one batch.
-        foreach (var commandChunk in ids.Chunk(50).Chunk(50))
+        foreach (var commandChunk in ids.Chunk(ListPageSize).Chunk(PortalClient.BatchCommandLimit))
         {
             var commands = new Dictionary<string, string>();
             for (var i = 0; i < commandChunk.Length; i++)
@@ -708,7 +707,7 @@ public partial class ExporterController : PortalBaseController
         var done = 0;
         _listProgress.Report(stage, done, distinctIds.Length);
 
-        foreach (var chunk in distinctIds.Chunk(50))
+        foreach (var chunk in distinctIds.Chunk(PortalClient.BatchCommandLimit))
         {
             BatchResult batch;
             try

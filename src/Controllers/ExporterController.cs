@@ -447,7 +447,7 @@ namespace ZalsaDex.Controllers
 
                 // Each batch call carries at most 50 page commands, so 120 offsets make three
                 // calls of 50, 50 and 20.
-                foreach (var chunk in starts.Chunk(50))
+                foreach (var chunk in starts.Chunk(PortalClient.BatchCommandLimit))
                 {
                     var batch = new Dictionary<string, string>();
                     foreach (var s in chunk)

@@ -49,7 +49,7 @@ public class FileExportService
         // resolve as not found.
         while (_generatedOrder.Count > GeneratedFilesKept && _generatedOrder.TryDequeue(out var evictedId))
             _generatedFiles.TryRemove(evictedId, out _);
-        return "lannonex-text:" + id;
+        return TextExport.Scheme + id;
     }
 
     internal Task? CurrentJob
@@ -247,7 +247,7 @@ public class FileExportService
         selection.Done[index] = 1;
 
         // Файл с диска блока текста: готовые CSV-строки уже лежат в памяти приложения
-        if (url.StartsWith("lannonex-text:", StringComparison.Ordinal))
+        if (url.StartsWith(TextExport.Scheme, StringComparison.Ordinal))
             return await SaveGeneratedFileAsync(url, knownName, savePath);
 
         // Ссылка с токеном доступа может протухнуть — перед загрузкой обновляем токен у портала
@@ -358,7 +358,7 @@ public class FileExportService
 
     private async Task<string?> SaveGeneratedFileAsync(string url, string? knownName, string savePath)
     {
-        if (!_generatedFiles.TryGetValue(url["lannonex-text:".Length..], out var content))
+        if (!_generatedFiles.TryGetValue(url[TextExport.Scheme.Length..], out var content))
         {
             // Also reached when 20 newer files have been registered since this one.
             _logger.LogWarning("Сформированный файл {Name} не найден: список файлов строился до перезапуска приложения", knownName);
