@@ -6,12 +6,7 @@ using System.Threading.Tasks;
 using ZalsaDex.Models;
 using ZalsaDex.Models.Exporter;
 using ZalsaDex.Services;
-using Microsoft.AspNetCore.Authorization;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 namespace ZalsaDex.Controllers;
@@ -26,7 +21,7 @@ public partial class ExporterController : PortalBaseController
 		var elements = container.ValueKind switch
 		{
 			JsonValueKind.Object => container.EnumerateObject().Select(p => p.Value),
-			JsonValueKind.Array => container.EnumerateArray().Select(e => e),
+			JsonValueKind.Array => container.EnumerateArray(),
 			_ => new[] { container }
 		};
 		foreach (var file in elements)
@@ -100,7 +95,7 @@ public partial class ExporterController : PortalBaseController
 				foreach (var doc in ParseGeneratedDocuments(page))
 				{
 					if (!string.IsNullOrEmpty(doc.Url))
-						list.Add(BuildFileResultFromParsed(id, ExporterController.DocumentsFieldLabel, doc.FileId, doc.Url, doc.Name, 0));
+						list.Add(BuildFileResultFromParsed(id, DocumentsFieldLabel, doc.FileId, doc.Url, doc.Name, 0));
 				}
 			});
 	}
@@ -230,12 +225,10 @@ public partial class ExporterController : PortalBaseController
 	{
 		var map = new Dictionary<string, int>(StringComparer.Ordinal);
 		await ForEachRecordInBatchesAsync(taskIds.Where(id => int.TryParse(id, out _)).Distinct().ToArray(), "tasks.task.get",
-			(id, _) =>
+			(id, _) => new TaskGetRequest
 			{
-				var request = new TaskGetRequest();
-				request.TaskId = int.Parse(id, System.Globalization.CultureInfo.InvariantCulture);
-				request.Select = ["CHAT_ID"];
-				return request;
+				TaskId = int.Parse(id, System.Globalization.CultureInfo.InvariantCulture),
+				Select = ["CHAT_ID"]
 			},
 			(id, page) =>
 			{

@@ -81,7 +81,7 @@ public partial class ExporterController : PortalBaseController
             List<object> rows;
             if (src.IsTask)
             {
-                rows = await GetTaskRowsAsync(filterModel?.TitleContains, filterModel?.CreatedAfter, filterModel?.CreatedBefore, filterModel?.Conditions);
+                rows = await GetTaskRowsAsync(filterModel.TitleContains, filterModel.CreatedAfter, filterModel.CreatedBefore, filterModel.Conditions);
             }
             else if (src.IsDynamic)
             {
@@ -194,7 +194,7 @@ public partial class ExporterController : PortalBaseController
                 EntityTypeId = src.EntityTypeId
                 , Select = new[] { "ID", src.TitleField, src.StatusField }
                 , Filter = filter
-                , Start = start < 0 ? (int?)null : start
+                , Start = start < 0 ? null : start
             });
             if (response.Result.ValueKind == JsonValueKind.Object
                 && response.Result.TryGetProperty("items", out var items)
@@ -473,13 +473,12 @@ public partial class ExporterController : PortalBaseController
             var docId = TryGetString(row, "ID") ?? TryGetIntToString(row, "id") ?? "";
             foreach (var fieldId in fieldArray)
             {
-                EntityPortalFileRequest request;
                 // Covers both a missing EntityTypeId and a non-numeric or empty docId. A failure
                 // for one record and field is only logged, and the remaining fields and records
                 // are still processed.
                 try
                 {
-                    request = new EntityPortalFileRequest
+                    var request = new EntityPortalFileRequest
                     {
                         EntityTypeId = src.EntityTypeId!.Value,
                         ItemId = int.Parse(docId),

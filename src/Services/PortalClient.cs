@@ -231,7 +231,7 @@ namespace ZalsaDex.Services
         }
 
         // задержка ожидания; перехватывается тестами
-        internal System.Func<TimeSpan, Task> DelayAsync { get; set; } = Task.Delay;
+        internal Func<TimeSpan, Task> DelayAsync { get; set; } = Task.Delay;
 
         private Task Delay(TimeSpan delay) => DelayAsync(delay);
 
@@ -261,7 +261,7 @@ namespace ZalsaDex.Services
                 throw new ArgumentException(
                     $"batch accepts at most {BatchCommandLimit} commands", nameof(commands));
 
-            var response = await CallMethodFullAsync<System.Text.Json.JsonElement>(
+            var response = await CallMethodFullAsync<JsonElement>(
                 false, "batch", null,
                 new BatchRequest
                 {
@@ -463,7 +463,7 @@ namespace ZalsaDex.Services
                     if (result != null && result.Error == "upstream_unavailable")
                     {
                         result.Success = false;
-                        result.Error = PortalClient.BitrixUnavailableMessage;
+                        result.Error = BitrixUnavailableMessage;
                         _logger.LogWarning("HandleCallbackAsync: OAuth-сервер Bitrix24 недоступен");
                         return result;
                     }
@@ -551,7 +551,7 @@ namespace ZalsaDex.Services
                     if (result != null && result.Error == "upstream_unavailable")
                     {
                         result.Success = false;
-                        result.Error = PortalClient.BitrixUnavailableMessage;
+                        result.Error = BitrixUnavailableMessage;
                         _logger.LogWarning("RefreshTokenAsync: OAuth-сервер Bitrix24 недоступен");
                         return result;
                     }
