@@ -127,9 +127,9 @@ namespace ZalsaDex.Controllers
         {
             /// <summary>
             /// Each entry has exactly one non-null side: AddReady sets only Ready, and the Add*
-            /// methods set only P. AppendTo relies on this.
+            /// methods set only Pending. AppendTo relies on this.
             /// </summary>
-            private readonly List<(FileResultOutputModel? Ready, PendingDriveFile? P)> _entries = new();
+            private readonly List<(FileResultOutputModel? Ready, PendingDriveFile? Pending)> _entries = new();
 
             /// <summary>Готовая запись идёт в общий список наравне с ожидающими резолва.</summary>
             public void AddReady(FileResultOutputModel file) => _entries.Add((file, null));
@@ -146,7 +146,7 @@ namespace ZalsaDex.Controllers
             /// of its entries still produces its own result.
             /// </summary>
             public IEnumerable<int> DriveIds(DriveIdKind kind)
-                => _entries.Where(e => e.P?.Kind == kind).Select(e => e.P!.DriveId).Distinct();
+                => _entries.Where(e => e.Pending?.Kind == kind).Select(e => e.Pending!.DriveId).Distinct();
 
             /// <summary>Сборка по итогам пакетов резолва: нерезолвленные id пропускаются.</summary>
             public void AppendTo(List<FileResultOutputModel> list, IReadOnlyDictionary<int, DriveLink> attachedObjects, IReadOnlyDictionary<int, DriveLink> diskFiles)

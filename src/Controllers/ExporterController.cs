@@ -52,7 +52,7 @@ namespace ZalsaDex.Controllers
         {
             try
             {
-                var result = await _portalClient.CallMethodAsync<JsonElement>(isUsingWebHook: true, "crm.deal.fields");
+                var result = await _portalClient.CallMethodAsync<JsonElement>(isGet: true, "crm.deal.fields");
                 var list = ParseDealFieldsFromJson(result);
                 // The stored list is replaced by newly parsed objects, so an earlier selection
                 // does not carry over.
@@ -131,10 +131,10 @@ namespace ZalsaDex.Controllers
         private async Task<JsonElement> GetSourceFieldsAsync(EntitySourceInfo et)
         {
             if (et.IsTask)
-                return await _portalClient.CallMethodAsync<JsonElement>(isUsingWebHook: false, et.FieldsMethod, fields: null, selectModel: new AuthOnlyRequest());
+                return await _portalClient.CallMethodAsync<JsonElement>(isGet: false, et.FieldsMethod, fields: null, selectModel: new AuthOnlyRequest());
             if (et.IsDynamic)
-                return await _portalClient.CallMethodAsync<JsonElement>(isUsingWebHook: false, et.FieldsMethod, fields: null, selectModel: new CrmItemFieldsRequest { EntityTypeId = et.EntityTypeId!.Value });
-            return await _portalClient.CallMethodAsync<JsonElement>(isUsingWebHook: true, et.FieldsMethod);
+                return await _portalClient.CallMethodAsync<JsonElement>(isGet: false, et.FieldsMethod, fields: null, selectModel: new CrmItemFieldsRequest { EntityTypeId = et.EntityTypeId!.Value });
+            return await _portalClient.CallMethodAsync<JsonElement>(isGet: true, et.FieldsMethod);
         }
 
         internal static List<FilterFieldModel> ParseFilterFieldsFromJson(JsonElement result)
@@ -426,7 +426,7 @@ namespace ZalsaDex.Controllers
         private async Task<List<JsonElement>> GetAllPagesAsync(DealListRequest request, string method)
         {
             request.Start = null;
-            var first = await _portalClient.CallMethodFullAsync<JsonElement[]>(isUsingWebHook: false, method, fields: null, selectModel: request);
+            var first = await _portalClient.CallMethodFullAsync<JsonElement[]>(isGet: false, method, fields: null, selectModel: request);
             var rows = new List<JsonElement>(first.Result ?? Array.Empty<JsonElement>());
 
             // When the portal already reports Total at or below the next offset, the batch plan
@@ -488,7 +488,7 @@ namespace ZalsaDex.Controllers
             while (true)
             {
                 request.Start = start;
-                var pageFull = await _portalClient.CallMethodFullAsync<JsonElement[]>(isUsingWebHook: false, method, fields: null, selectModel: request);
+                var pageFull = await _portalClient.CallMethodFullAsync<JsonElement[]>(isGet: false, method, fields: null, selectModel: request);
                 if (pageFull.Result != null)
                     rows.AddRange(pageFull.Result);
                 // Stops when next is missing or does not move forward. Without this check, a
@@ -527,7 +527,7 @@ namespace ZalsaDex.Controllers
             {
                 request.Start = start;
                 var page = await _portalClient.CallMethodFullAsync<JsonElement>(
-                    isUsingWebHook: false,
+                    isGet: false,
                     "tasks.task.list",
                     fields: null,
                     selectModel: request);

@@ -84,9 +84,9 @@ namespace ZalsaDex.Services
         /// <summary>
         /// This returns only Result; the exceptions are the same as in CallMethodFullAsync.
         /// </summary>
-        public async Task<T> CallMethodAsync<T>(bool isUsingWebHook, string method, Dictionary<string, object>? fields = null, object? selectModel = null)
+        public async Task<T> CallMethodAsync<T>(bool isGet, string method, Dictionary<string, object>? fields = null, object? selectModel = null)
         {
-            var result = await CallMethodFullAsync<T>(isUsingWebHook, method, fields, selectModel);
+            var result = await CallMethodFullAsync<T>(isGet, method, fields, selectModel);
             return result.Result;
         }
 
@@ -95,7 +95,7 @@ namespace ZalsaDex.Services
         /// on a portal error or missing result. It throws HttpRequestException on a non-2xx status
         /// after rate-limit retries.
         /// </summary>
-        public async Task<PortalApiResponse<T>> CallMethodFullAsync<T>(bool isUsingWebHook, string method, Dictionary<string, object>? fields = null, object? selectModel = null)
+        public async Task<PortalApiResponse<T>> CallMethodFullAsync<T>(bool isGet, string method, Dictionary<string, object>? fields = null, object? selectModel = null)
         {
             try
             {
@@ -115,7 +115,7 @@ namespace ZalsaDex.Services
                 // captured above is reused on every attempt.
                 Func<HttpRequestMessage> buildRequest;
 
-                if (isUsingWebHook)
+                if (isGet)
                 {
                     // auth is inserted first, so a caller key named auth overwrites it. Query
                     // values must be non-null because ToString is called on each one.

@@ -153,16 +153,16 @@ public static partial class TextExport
         
         // A value starting with =, +, - or @ gets a leading space, so Excel reads it as text
         // rather than a formula. For example, "-5" becomes " -5".
-        if (renderedValue.Length > 0 && EXCEL_PROTECTION.Contains(renderedValue[0]))
+        if (renderedValue.Length > 0 && FormulaStartChars.Contains(renderedValue[0]))
         {
-            renderedValue = EXCEL_PROTECTION_SEAL + renderedValue;
+            renderedValue = FormulaGuard + renderedValue;
         }
         
         // Inner quotes are doubled, so a"b is written as "a""b".
-        return ESCAPE_RULE + renderedValue.Replace("\"", "\"\"") + ESCAPE_RULE;
+        return QuoteChar + renderedValue.Replace("\"", "\"\"") + QuoteChar;
     }
 
-    private const char ESCAPE_RULE = '"';
-    private static readonly char[] EXCEL_PROTECTION = new []{ '=', '+', '-', '@' };
-    private const char EXCEL_PROTECTION_SEAL = ' ';
+    private const char QuoteChar = '"';
+    private static readonly char[] FormulaStartChars = new []{ '=', '+', '-', '@' };
+    private const char FormulaGuard = ' ';
 }
