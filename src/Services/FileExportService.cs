@@ -23,7 +23,7 @@ public class FileExportService
     private List<string> _failedFileIds = [];
     private string _message = string.Empty;
 
-    // Файлы с дисков блока текста генерируются CSV-строками и хранятся только в памяти:
+    // Файлы выгрузки текстов генерируются CSV-строками и хранятся только в памяти:
     // ссылки lannonex-text:<guid> перестают быть действительными после перезапуска приложения
     private readonly ConcurrentDictionary<string, byte[]> _generatedFiles = new();
     private readonly ConcurrentQueue<string> _generatedOrder = new();
@@ -246,7 +246,7 @@ public class FileExportService
         // the caller), -1 failed.
         selection.Done[index] = 1;
 
-        // Файл с диска блока текста: готовые CSV-строки уже лежат в памяти приложения
+        // Сформированный файл выгрузки текстов: готовые CSV-строки уже лежат в памяти приложения
         if (url.StartsWith(TextExport.Scheme, StringComparison.Ordinal))
             return await SaveGeneratedFileAsync(url, knownName, savePath);
 
